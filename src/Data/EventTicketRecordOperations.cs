@@ -13,17 +13,26 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data;
 public sealed record InvoiceCreationClaim(
     InvoiceCreationClaimStatus Status,
     TicketOrder Order,
-    string? Token = null);
+    string? Token = null)
+{
+    public static readonly InvoiceCreationClaim NotClaimed = new(InvoiceCreationClaimStatus.Unavailable, null);
+}
 
 public sealed record FulfillmentClaim(
     FulfillmentClaimStatus Status,
     TicketOrder Order,
-    string? Token = null);
+    string? Token = null)
+{
+    public static readonly FulfillmentClaim NotClaimed = new(FulfillmentClaimStatus.Unavailable, null);
+}
 
 public sealed record DeliveryClaim(
     DeliveryClaimStatus Status,
     TicketOrder Order,
-    string? Token = null);
+    string? Token = null)
+{
+    public static readonly DeliveryClaim NotClaimed = new(DeliveryClaimStatus.Unavailable, null);
+}
 
 // Only pending orders with a stored invoice are candidates.  Reservation status
 // intentionally plays no part: an invoice can settle after the seats were freed.

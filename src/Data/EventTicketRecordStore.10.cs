@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using BTCPayServer.Plugins.TalleTo.EventTickets.Models;
-using BTCPayServer.Services.Invoices;
 
 namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data;
 
@@ -62,13 +61,13 @@ public sealed partial class EventTicketRecordStore
         return true;
     }
 
-    async Task<IReadOnlyList<TicketOrder>> ListStoredOrdersAsync(
+    public async Task<IReadOnlyList<TicketOrder>> ListStoredOrdersAsync(
         string storeId,
         int take,
         CancellationToken cancellationToken)
     {
         take = Math.Clamp(take, 1, 1000);
-        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         // Id breaks ties between equal CreatedAt values so the order stays stable.
         var values = await db.Orders
             .AsNoTracking()

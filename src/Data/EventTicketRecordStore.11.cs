@@ -22,7 +22,7 @@ public sealed partial class EventTicketRecordStore
         // propagates.
         for (int attempt = 0; attempt < 10; attempt++)
         {
-            await using EventTicketsDbContext dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+            await using EventTicketsDbContext dbContext = await _contexts.CreateDbContextAsync(cancellationToken);
             try
             {
                 EventTicketOrderData? record = await dbContext.Orders.SingleOrDefaultAsync(
@@ -63,7 +63,7 @@ public sealed partial class EventTicketRecordStore
         // Up to ten attempts with a fresh context each, as in the recovery marker above.
         for (int attempt = 0; attempt < 10; attempt++)
         {
-            await using EventTicketsDbContext dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+            await using EventTicketsDbContext dbContext = await _contexts.CreateDbContextAsync(cancellationToken);
             try
             {
                 EventTicketOrderData? record = await dbContext.Orders

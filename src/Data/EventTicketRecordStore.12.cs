@@ -16,7 +16,7 @@ public sealed partial class EventTicketRecordStore
     public async Task<bool> TryCreateIssuanceRecordAsync(string storeId, TicketOrder order,
         string eventName, CancellationToken cancellationToken = default)
     {
-        await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
         IQueryable<EventTicketOrderData> issuanceOrders = context.Orders.AsNoTracking();
         if (await issuanceOrders.AnyAsync(value => value.StoreId == storeId && value.Id == order.Id, cancellationToken))
             return false;
@@ -47,7 +47,7 @@ public sealed partial class EventTicketRecordStore
         {
             // A fresh context on each attempt, so tracked entities from a failed attempt are not
             // reused.
-            await using var context = await _contextFactory.CreateDbContextAsync(cancellationToken);
+            await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
             await using var transaction = await BeginSerializable(context, cancellationToken);
             try
             {
@@ -55,7 +55,7 @@ public sealed partial class EventTicketRecordStore
                     .Include(value => value.Lines)
                     .SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
                 if (record is null)
-                    return new ProcessingReservationResult(ProcessingReservationStatus.Unavailable);
+                    return ProcessingReservationResult.NotReserved;
 
                 TicketOrder? order = DeserializeOrder(record.Payload, record.Status, record.InvoiceId);
                 if (order is null || !string.Equals(record.InvoiceId, invoiceId, StringComparison.Ordinal) ||
@@ -68,7 +68,7 @@ public sealed partial class EventTicketRecordStore
                 if (order.Status != TicketOrderStatus.Pending || monitoringExpiration <= now)
                     return new ProcessingReservationResult(ProcessingReservationStatus.Unavailable, order);
 
-                if (!await HasCapacityForOrder(context, record, item, now, cancellationToken))
+                if (!await HasCapacityAsync(record, item, now, context, cancellationToken))
                 {
                     // The review move is saved and committed, so running out of seats is recorded
                     // rather than retried.

@@ -27,7 +27,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 DateTimeOffset capacityNow = DateTimeOffset.UtcNow;
                 // Each attempt gets a fresh context, so nothing tracked from a failed attempt is
                 // saved again.
-                await using var ctx = await _contextFactory.CreateDbContextAsync(cancellationToken);
+                await using var ctx = await _contexts.CreateDbContextAsync(cancellationToken);
                 // The transaction can be null, so the commit below is skipped in that case. When
                 // one is opened, a retry serializes the capacity read with the insert.
                 await using var tx = await BeginSerializable(ctx, cancellationToken);
@@ -82,7 +82,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
 
         public async Task<bool> RecordCheckInAsync(string storeId, IssuedTicket ticket, CancellationToken cancellationToken)
         {
-            await using var ctx = await _contextFactory.CreateDbContextAsync(cancellationToken);
+            await using var ctx = await _contexts.CreateDbContextAsync(cancellationToken);
             var duplicate = await ctx.CheckIns.AnyAsync(
                 c => c.StoreId == storeId && c.OrderId == ticket.OrderId && c.TicketId == ticket.Id,
                 cancellationToken);
@@ -92,8 +92,13 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             var ticketData = await ctx.Tickets.FirstOrDefaultAsync(
                 t => t.StoreId == storeId && t.OrderId == ticket.OrderId && t.Id == ticket.Id,
                 cancellationToken);
-            // The check-in is saved even if the ticket row is missing.
-            if (ticketData is not null) ticketData.Status = TicketStatus.CheckedIn;
+            // The check-in is saved even if the ticket row is missing. The status lives in the
+            // ticket's payload.
+            if (ticketData is not null && Deserialize<IssuedTicket>(ticketData.Payload) is { } stored)
+            {
+                stored.Status = TicketStatus.CheckedIn;
+                ApplyTicket(ticketData, stored);
+            }
             try
             {
                 await ctx.SaveChangesAsync(cancellationToken);

@@ -22,7 +22,7 @@ public sealed partial class EventTicketRecordStore
         // reloaded order.
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
+            await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
             var record = await context.Orders
                 .Include(value => value.Lines)
                 .SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
@@ -62,7 +62,7 @@ public sealed partial class EventTicketRecordStore
     {
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
+            await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
             var record = await context.Orders
                 .Include(value => value.Lines)
                 .SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
@@ -100,7 +100,7 @@ public sealed partial class EventTicketRecordStore
     {
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            await using var context = await contextFactory.CreateDbContextAsync(cancellationToken);
+            await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
             var record = await context.Tickets.SingleOrDefaultAsync(value => value.StoreId == storeId && value.CodeHash == codeHash, cancellationToken);
             if (record is null)
                 return false;

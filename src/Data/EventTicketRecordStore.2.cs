@@ -21,7 +21,7 @@ public sealed partial class EventTicketRecordStore
         string orderId,
         CancellationToken cancellationToken = default)
     {
-        await using var db = await aik.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         var payloads = await db.Tickets.AsNoTracking()
             .Where(value => value.StoreId == storeId && value.OrderId == orderId)
             .OrderBy(value => value.IssuedAt).ThenBy(value => value.Id)
@@ -38,7 +38,7 @@ public sealed partial class EventTicketRecordStore
         // skips the database.
         var ids = ticketIds.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (ids.Count == 0) return Array.Empty<IssuedTicket>();
-        await using var db = await aik.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         var payloads = new List<string>();
         // Batches of 500 ids keep each IN list to a bounded number of parameters.
         foreach (var chunk in ids.Chunk(500))
@@ -69,7 +69,7 @@ public sealed partial class EventTicketRecordStore
         Func<IssuedTicket, bool> mutation,
         CancellationToken cancellationToken = default)
     {
-        await using var db = await aik.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         var transaction = await BeginSerializable(db, cancellationToken);
         try
         {
@@ -134,7 +134,7 @@ public sealed partial class EventTicketRecordStore
         // Any page size outside the allowed set falls back to 25.
         var pageSize = EventTicketOrderQueryService.AllowedPageSizes.Contains(request.AdmissionPageSize)
             ? request.AdmissionPageSize : 25;
-        await using var db = await aik.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         var query = db.Tickets.AsNoTracking().Where(value => value.StoreId == storeId);
         var totalItems = await query.CountAsync(cancellationToken);
         // At least one page even when the store has no tickets. For example, 51 tickets at 25 per
@@ -155,7 +155,7 @@ public sealed partial class EventTicketRecordStore
         string storeId,
         CancellationToken cancellationToken = default)
     {
-        await using var db = await aik.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         var orders = (await db.Orders.AsNoTracking().Where(value => value.StoreId == storeId).ToListAsync(cancellationToken))
             .Select(value => DeserializeOrder(value.Payload, value.Status, value.InvoiceId!))
             .Where(value => value is not null).Cast<TicketOrder>().ToList();
@@ -167,15 +167,15 @@ public sealed partial class EventTicketRecordStore
         // without lines gets null.
         orders = orders.Select(order => SyncTotals(order, lineGroups.GetValueOrDefault(order.Id))).ToList();
         // When names differ for one event, the first row read supplies the name.
-        var eventNames = (await db.OrderLines.AsNoTracking().Where(value => value.StoreId == storeId).Select(value => new { value.EventId, value.EventName })
+        var eventNames = (await db.Orders.AsNoTracking().Where(value => value.StoreId == storeId).Select(value => new { value.EventId, value.EventName })
             .ToListAsync(cancellationToken)).GroupBy(value => value.EventId, StringComparer.Ordinal)
             .ToDictionary(value => value.Key, value => value.First().EventName, StringComparer.Ordinal);
         return new EventTicketDashboardStats
         {
             OrderCount = orders.Count, TicketCount = issued.Count,
             RevenueTotal = orders.Sum(value => value.Total), PaidOrderCount = orders.Count(value => value.Status == TicketOrderStatus.Paid),
-            PendingOrderCount = orders.Count(value => value.Status == TicketOrderStatus.AwaitingPayment),
-            FailedOrderCount = orders.Count(value => value.Status is TicketOrderStatus.PaymentInvalid or TicketOrderStatus.Expired),
+            PendingOrderCount = orders.Count(value => value.Status == TicketOrderStatus.Pending),
+            FailedOrderCount = orders.Count(value => value.Status == TicketOrderStatus.Cancelled),
             CheckedInCount = issued.Count(EventTicketRepository.IsCurrentlyInside),
             EventSales = orders.Where(value => value.Status == TicketOrderStatus.Paid).GroupBy(value => value.EventId, StringComparer.Ordinal)
                 .Select(value => new EventTicketSalesByEvent { EventId = value.Key, EventName = eventNames.GetValueOrDefault(value.Key), Revenue = value.Sum(order => order.Total), Tickets = issued.Count(ticket => ticket.EventId == value.Key) }).OrderByDescending(value => value.Revenue).ToList(),
@@ -190,7 +190,7 @@ public sealed partial class EventTicketRecordStore
     /// </summary>
     private async Task<bool> TryInsertTicket(string storeId, IssuedTicket ticket, CancellationToken cancellationToken)
     {
-        await using var db = await aik.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         // The id is trimmed and cut to 40 characters before it becomes the key.
         var record = new IssuedEventTicketData { StoreId = storeId, Id = Normalize(ticket.Id, 40)! };
         ApplyTicket(record, ticket);
@@ -199,11 +199,12 @@ public sealed partial class EventTicketRecordStore
         catch (DbUpdateException exception) when (IsUniqueViolation(exception)) { db.ChangeTracker.Clear(); return false; }
     }
 
-    private static void ApplyOrder(EventTicketOrderData record, TicketOrder order, string eventName)
+    private static void ApplyOrder(EventTicketOrderData record, TicketOrder order, string eventName = null)
     {
         record.EventId = order.EventId;
         // A blank name keeps whatever name the record already has.
         if (!string.IsNullOrWhiteSpace(eventName)) record.EventName = eventName.Trim();
+        order.EventName = record.EventName;
         record.InvoiceId = order.InvoiceId;
         record.Status = order.Status.ToString();
         record.CreatedAt = order.CreatedAt;

@@ -2,7 +2,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using BTCPayServer.Plugins.TalleTo.EventTickets.Models;
-using BTCPayServer.Services;
 
 namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data;
 
@@ -22,7 +21,7 @@ public sealed partial class EventTicketRecordStore
         {
             EventTicketOrderData? row;
             // Each attempt gets a new context so nothing tracked from a failed save carries over.
-            await using (var context = await _databaseContextFactory.CreateDbContextAsync(cancellationToken))
+            await using (var context = await _contexts.CreateDbContextAsync(cancellationToken))
             {
                 row = await context.Orders
                     .Include(value => value.Lines)
@@ -80,7 +79,7 @@ public sealed partial class EventTicketRecordStore
         for (var attempt = 0; attempt < 10; attempt++)
         {
             EventTicketOrderData? row;
-            await using (var context = await _databaseContextFactory.CreateDbContextAsync(cancellationToken))
+            await using (var context = await _contexts.CreateDbContextAsync(cancellationToken))
             {
                 row = await context.Orders
                     .Include(value => value.Lines)

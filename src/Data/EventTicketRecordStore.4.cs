@@ -11,7 +11,7 @@ public sealed partial class EventTicketRecordStore
         {
             // A fresh context per attempt makes each retry read the current row rather than a
             // stale tracked entity.
-            await using var ctx = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+            await using var ctx = await _contexts.CreateDbContextAsync(cancellationToken);
             var record = await ctx.Orders.SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
             if (record is null)
                 return new DeliveryClaim(DeliveryClaimStatus.Unavailable, null, null);
@@ -54,7 +54,7 @@ public sealed partial class EventTicketRecordStore
     {
         for (var attempt = 0; attempt < 10; attempt++)
         {
-            await using var ctx = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+            await using var ctx = await _contexts.CreateDbContextAsync(cancellationToken);
             var record = await ctx.Orders.SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
             if (record is null)
                 return new FulfillmentClaim(FulfillmentClaimStatus.Unavailable, null, null);

@@ -16,7 +16,7 @@ public sealed partial class EventTicketRecordStore
         // The tenth failure is not caught and reaches the caller.
         for (int attempt = 0; attempt < 10; attempt++)
         {
-            await using var ctx = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+            await using var ctx = await _contexts.CreateDbContextAsync(cancellationToken);
             var row = await ctx.Orders.SingleOrDefaultAsync(
                 value => value.StoreId == storeId && value.Id == orderId,
                 cancellationToken);

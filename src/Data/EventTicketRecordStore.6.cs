@@ -23,7 +23,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
 			TicketEvent item,
 			CancellationToken cancellationToken)
 		{
-			await using var db = await _databaseFactory.CreateDbContextAsync(cancellationToken);
+			await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
 			// Serializable isolation keeps the capacity check and the ticket inserts consistent
 			// with other orders fulfilled at the same time.
 			await using var transaction = await BeginSerializable(db, cancellationToken);
@@ -39,7 +39,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
 			// without writing anything.
 			if (existingOrder?.Status == TicketOrderStatus.Paid)
 				return true;
-			if (existingOrder is null || existingOrder.Status != TicketOrderStatus.Creating)
+			if (existingOrder is null || existingOrder.Status != TicketOrderStatus.Pending)
 				return false;
 			var suppliedTickets = tickets.ToList();
 			// Ticket type ids are grouped case-insensitively, so differently cased ids count as
@@ -63,7 +63,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
 				expected.Count != supplied.Count || expected.Any(pair => !supplied.TryGetValue(pair.Key, out int quantity) || quantity != pair.Value) ||
 				fulfilledOrder.TicketIds.Count != suppliedIds.Count || fulfilledOrder.TicketIds.Any(id => !suppliedIds.Contains(id)))
 				return false;
-			if (!await HasCapacityForOrder(db, record, item, DateTimeOffset.UtcNow, cancellationToken))
+			if (!await HasCapacityAsync(record, item, DateTimeOffset.UtcNow, db, cancellationToken))
 			{
 				// The payment is kept but the order goes to manual review, and that change is
 				// committed even though the call returns false.

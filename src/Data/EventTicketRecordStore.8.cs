@@ -13,7 +13,7 @@ public sealed partial class EventTicketRecordStore
 {
     public async Task<EventTicketDashboardStats> GetDashboardStatsAsync(string storeId, CancellationToken cancellationToken = default)
     {
-        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         // Not materialized. Each awaited call below sends its own query, all with the same store
         // filter.
         var tickets = db.Tickets
@@ -50,7 +50,7 @@ public sealed partial class EventTicketRecordStore
 
     public async Task<TicketOrder?> GetOrderAsync(string storeId, string orderId, CancellationToken cancellationToken = default)
     {
-        await using var db = await _contextFactory.CreateDbContextAsync(cancellationToken);
+        await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
         // Matching on both storeId and orderId keeps each shop to its own orders. Only the three
         // needed columns are read. SingleOrDefault throws if more than one row matches.
         var record = await db.Orders

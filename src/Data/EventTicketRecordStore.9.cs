@@ -21,7 +21,7 @@ public sealed partial class EventTicketRecordStore
             return new Dictionary<string, Dictionary<string, int>>(StringComparer.OrdinalIgnoreCase);
         }
 
-        await using var context = await _dbContextFactory.CreateDbContextAsync(cancellationToken);
+        await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
 
         // Counts paid orders, and pending orders whose reservation or invoice-creation window is
         // still open after now. Matching on store as well as order id keeps a line from joining

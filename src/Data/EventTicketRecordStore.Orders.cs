@@ -30,7 +30,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 : (TicketOrderStatus?)null;
             var pageSize = EventTicketOrderQueryService.AllowedPageSizes.Contains(request.OrderPageSize) ? request.OrderPageSize : 25;
 
-            await using var dbContext = await dbContextFactory.CreateDbContextAsync(cancellationToken);
+            await using var dbContext = await _contexts.CreateDbContextAsync(cancellationToken);
             var orders = dbContext.Orders
                 .AsNoTracking()
                 .Where(value => value.StoreId == storeId);
@@ -64,13 +64,13 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
 
             return new EventTicketOrderPage
             {
-                Items = rows.Select(value => DeserializeOrder(value.Payload, value.Status, value.InvoiceId)).Where(value => value is not null).Cast<TicketOrder>().ToList(),
+                Orders = rows.Select(value => DeserializeOrder(value.Payload, value.Status, value.InvoiceId)).Where(value => value is not null).Cast<TicketOrder>().ToList(),
                 Search = search,
                 EventId = eventId,
                 Status = status,
                 Page = page,
                 PageSize = pageSize,
-                TotalItems = totalItems,
+                TotalCount = totalItems,
                 TotalPages = totalPages
             };
         }

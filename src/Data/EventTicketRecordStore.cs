@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using BTCPayServer.Plugins.TalleTo.EventTickets.Models;
+using BTCPayServer.Plugins.TalleTo.EventTickets.Services;
 using Microsoft.EntityFrameworkCore;
 
 namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
@@ -50,7 +51,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
 
         public async Task<EventTicketOrderPage> PageOrders(string storeId, IReadOnlyCollection<TicketEvent> events, EventTicketOrderQuery request, CancellationToken cancellationToken = default)
         {
-            var take = Math.Clamp(request.PageSize, 1, 100);
+            var take = Math.Clamp(request.OrderPageSize, 1, 100);
             await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
             var query = db.Orders.AsNoTracking().Where(value => value.StoreId == storeId);
             if (!string.IsNullOrWhiteSpace(request.EventName))
@@ -75,7 +76,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             // 5 pages.
             var totalPages = Math.Max(1, (int)Math.Ceiling(total / (double)take));
             // A page number past the end returns the last page instead of an empty one.
-            var page = Math.Clamp(request.Page, 1, totalPages);
+            var page = Math.Clamp(request.OrderPage, 1, totalPages);
             var items = await query.OrderByDescending(value => value.CreatedAt)
                 .ThenByDescending(value => value.Id)
                 .Skip((page - 1) * take)
@@ -96,9 +97,9 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             await LockStore(db, storeId, cancellationToken);
             var now = DateTimeOffset.UtcNow;
             // An order holds seats while it is Pending, Paid or ManualReview and its reservation
-            // is either unset or still in the future.
-            var active = await db.Orders.Where(value => value.StoreId == storeId && value.EventName == item.Name && (value.Status == "Pending" || value.Status == "Paid" || value.Status == "ManualReview") && (value.ReservationExpiresAt == null || value.ReservationExpiresAt > now)).ToListAsync(cancellationToken);
-            var reservedQuantity = active.Sum(value => value.Lines.Where(line => line.PriceId == item.PriceId).Select(line => line.Quantity).DefaultIfEmpty(0).Sum());
+            // is still in the future.
+            var active = await db.Orders.Include(value => value.Lines).Where(value => value.StoreId == storeId && value.EventName == item.Name && (value.Status == "Pending" || value.Status == "Paid" || value.Status == "ManualReview") && value.ReservationExpiresAt > now).ToListAsync(cancellationToken);
+            var reservedQuantity = active.Sum(value => value.Lines.Select(line => line.Quantity).DefaultIfEmpty(0).Sum());
             // Reaching capacity exactly is allowed. With capacity 100 and 98 reserved, an order of
             // 2 is accepted and an order of 3 is rejected. On rejection the transaction is
             // disposed without a commit, so nothing is written.
@@ -153,8 +154,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             {
                 await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
                 var record = await db.Orders.Include(value => value.Lines).SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
-                // Expired, missing or non-Pending orders return null. A null reservation expiry
-                // counts as not expired.
+                // Expired, missing or non-Pending orders return null.
                 if (record is null || record.Status != "Pending" || record.ReservationExpiresAt <= now) return null;
                 var order = ToOrder(record);
                 if (!mutation(order)) return order;
@@ -181,7 +181,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // A Pending order already stamped for manual review is moved there with the
                 // original timestamp instead of being linked. This save is not retried, so a
                 // concurrency conflict here reaches the caller.
-                if (record.ManualReviewAt is { } queued)
+                if (order.ManualReviewAt is { } queued)
                 {
                     MoveToManualReview(db, record, order, TicketManualReviewReason.AssociationConflict, queued);
                     await db.SaveChangesAsync(cancellationToken);
@@ -195,10 +195,9 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                     record.InvoiceCreationExpiresAt is { } invoiceClaim &&
                     invoiceClaim > now)
                     return ProcessingReservationResult.NotReserved;
-                // Only a reservation that is set and still in the future counts as the grace
-                // window. Inside it the order keeps the seats it already holds and skips the
-                // capacity check.
-                var withinGraceWindow = order.ReservationExpiresAt is { } expiresAt && expiresAt > now;
+                // Only a reservation still in the future counts as the grace window. Inside it the
+                // order keeps the seats it already holds and skips the capacity check.
+                var withinGraceWindow = order.ReservationExpiresAt > now;
                 if (!withinGraceWindow)
                 {
                     // Past the grace window the order may only be revived by the holder of a live
@@ -210,7 +209,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 }
                 // A revived order must fit again beside every other active order, because its
                 // original hold has lapsed.
-                if (!withinGraceWindow && !await HasCapacityForOrder(db, record, item, now, cancellationToken))
+                if (!withinGraceWindow && !await HasCapacityAsync(record, item, now, db, cancellationToken))
                     return ProcessingReservationResult.NotReserved;
                 order.PaymentId = invoiceId;
                 order.InvoiceId = invoiceId;
@@ -247,8 +246,8 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // A repeat call with the same reason and invoice succeeds without writing, so
                 // callers can retry freely.
                 if (record.Status == "ManualReview" &&
-                    record.ManualReviewReason == reason.ToString() &&
-                    record.PaymentId == invoiceId &&
+                    ToOrder(record).ManualReviewReason == reason &&
+                    ToOrder(record).PaymentId == invoiceId &&
                     record.InvoiceId == invoiceId)
                     return true;
                 // Only Pending or Cancelled orders can be moved. Paid orders and orders already
@@ -277,17 +276,16 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             {
                 await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
                 var record = await db.Orders.Include(value => value.Lines).SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
-                // An order with no reservation expiry is never cancelled here.
-                if (record is null || record.Status != "Pending" || record.ReservationExpiresAt is null || record.ReservationExpiresAt > now) return false;
+                if (record is null || record.Status != "Pending" || record.ReservationExpiresAt > now) return false;
                 record.Status = nameof(TicketOrderStatus.Cancelled);
-                record.ReservationExpiresAt = null;
                 record.InvoiceCreationToken = null;
                 record.InvoiceCreationExpiresAt = null;
                 record.FulfillmentToken = null;
                 record.FulfillmentExpiresAt = null;
-                // The payload is replaced by an object holding only Id, Status and a null
-                // ReservationExpiresAt. Any other payload field is gone after cancellation.
-                record.Payload = JsonSerializer.Serialize(new { record.Id, Status = record.Status, ReservationExpiresAt = (DateTimeOffset?)null });
+                // The payload keeps the whole order, now Cancelled.
+                var order = ToOrder(record);
+                order.Status = TicketOrderStatus.Cancelled;
+                ApplyOrder(record, order);
                 record.Version++;
                 try { await db.SaveChangesAsync(cancellationToken); return true; }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
@@ -303,11 +301,9 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             {
                 await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
                 var record = await db.Orders.SingleOrDefaultAsync(value => value.StoreId == storeId && value.Id == orderId, cancellationToken);
-                // A null ReservationExpiresAt compares as not expired, so an order with no
-                // reservation time can still be claimed.
                 if (record is null ||
                     record.Status != "Pending" ||
-                    record.ManualReviewAt is not null ||
+                    ToOrder(record).ManualReviewAt is not null ||
                     record.ReservationExpiresAt <= now ||
                     record.InvoiceId is not null)
                     return InvoiceCreationClaim.NotClaimed;
@@ -316,7 +312,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 if (record.InvoiceCreationToken is not null &&
                     record.InvoiceCreationExpiresAt is { } existing &&
                     existing > now)
-                    return new InvoiceCreationClaim(InvoiceCreationClaimResult.Busy, null, ToOrder(record));
+                    return new InvoiceCreationClaim(InvoiceCreationClaimStatus.InProgress, ToOrder(record));
 
                 var expiresAt = now + lease;
                 // A new lease must end strictly later than the last recorded expiry, so a caller
@@ -331,7 +327,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 try
                 {
                     await db.SaveChangesAsync(cancellationToken);
-                    return new InvoiceCreationClaim(InvoiceCreationClaimResult.Claimed, token, ToOrder(record), expiresAt);
+                    return new InvoiceCreationClaim(InvoiceCreationClaimStatus.Acquired, ToOrder(record), token);
                 }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
             }
@@ -357,7 +353,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // free of any fulfillment claim at the moment of linking.
                 if (record.FulfillmentToken is not null ||
                     record.Status != "Pending" ||
-                    record.ManualReviewAt is not null ||
+                    ToOrder(record).ManualReviewAt is not null ||
                     record.InvoiceId is not null ||
                     record.ReservationExpiresAt <= now)
                     throw new InvalidOperationException("The ticket order can no longer be linked to the invoice.");
@@ -430,7 +426,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // reservation cannot be claimed.
                 if (record is null ||
                     record.InvoiceId != invoiceId ||
-                    record.ManualReviewAt is not null ||
+                    ToOrder(record).ManualReviewAt is not null ||
                     record.ReservationExpiresAt <= now ||
                     (record.Status == "Pending" &&
                      (record.FulfillmentToken is not null ||
@@ -441,7 +437,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 if (record.FulfillmentToken is not null &&
                     record.FulfillmentExpiresAt is { } existing &&
                     existing > now)
-                    return new FulfillmentClaim(FulfillmentClaimResult.Busy, null, ToOrder(record));
+                    return new FulfillmentClaim(FulfillmentClaimStatus.InProgress, ToOrder(record));
 
                 var expiresAt = now + lease;
                 // As with invoice claims, a new lease must end strictly after the last recorded
@@ -455,7 +451,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 try
                 {
                     await db.SaveChangesAsync(cancellationToken);
-                    return new FulfillmentClaim(FulfillmentClaimResult.Claimed, token, ToOrder(record), expiresAt);
+                    return new FulfillmentClaim(FulfillmentClaimStatus.Acquired, ToOrder(record), token);
                 }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
             }
@@ -495,18 +491,9 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // stored together or not at all.
                 foreach (var ticket in tickets)
                 {
-                    db.Tickets.Add(new IssuedEventTicketData
-                    {
-                        Id = ticket.Id,
-                        StoreId = storeId,
-                        OrderId = orderId,
-                        EventName = item.Name,
-                        CodeHash = ticket.CodeHash,
-                        TicketNumber = ticket.TicketNumber,
-                        IssuedAt = ticket.IssuedAt,
-                        Status = ticket.Status.ToString(),
-                        Payload = JsonSerializer.Serialize(ticket)
-                    });
+                    var row = new IssuedEventTicketData { Id = ticket.Id, StoreId = storeId };
+                    ApplyTicket(row, ticket);
+                    db.Tickets.Add(row);
                 }
                 try { await db.SaveChangesAsync(cancellationToken); return true; }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
@@ -520,14 +507,12 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 .Where(value => value.StoreId == record.StoreId
                     && value.EventName == item.Name
                     && (value.Status == "ManualReview" || value.Status == "Paid" ||
-                        (value.Status == "Pending" && (value.ReservationExpiresAt == null || value.ReservationExpiresAt > now))))
+                        (value.Status == "Pending" && value.ReservationExpiresAt > now)))
                 .Select(value => new
                 {
                     value.Id,
                     value.Payload,
-                    value.ManualReviewReason,
                     Quantities = value.Lines
-                        .Where(line => line.PriceId == item.PriceId)
                         .Select(line => line.Quantity)
                         .ToArray()
                 })
@@ -535,11 +520,11 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             // The order being checked is left out so it is not counted twice. Manual reviews for
             // InvalidTotal hold no seats.
             var reservedQuantity = active.Where(value => value.Id != record.Id
-                    && value.ManualReviewReason != TicketManualReviewReason.InvalidTotal.ToString())
+                    && Deserialize<TicketOrder>(value.Payload)?.ManualReviewReason != TicketManualReviewReason.InvalidTotal)
                 .Sum(value => value.Quantities.DefaultIfEmpty(0).Sum());
             // With capacity 50, other active orders holding 45 and this order asking for 5, the
             // sum 50 fits. A request for 6 does not.
-            return reservedQuantity + record.Lines.Where(line => line.PriceId == item.PriceId).Sum(line => line.Quantity) <= item.Capacity;
+            return reservedQuantity + record.Lines.Sum(line => line.Quantity) <= item.Capacity;
         }
 
         private static void MoveToManualReview(EventTicketsDbContext db, EventTicketOrderData record, TicketOrder order, TicketManualReviewReason reason, DateTimeOffset detectedAt)
@@ -595,7 +580,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // null time never qualifies.
                 if (record is null ||
                     record.Status != "Paid" ||
-                    record.ManualReviewAt is not null ||
+                    ToOrder(record).ManualReviewAt is not null ||
                     record.DeliverySent ||
                     record.DeliveryNextAttemptAt is not { } nextAttempt ||
                     nextAttempt > now)
@@ -603,7 +588,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 if (record.DeliveryToken is not null &&
                     record.DeliveryTokenExpiresAt is { } existing &&
                     existing > now)
-                    return new DeliveryClaim(DeliveryClaimResult.Busy, null, ToOrder(record));
+                    return new DeliveryClaim(DeliveryClaimStatus.InProgress, ToOrder(record));
                 var expiresAt = now + lease;
                 // As with invoice claims, a new lease must end strictly after the last recorded
                 // expiry.
@@ -616,7 +601,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 try
                 {
                     await db.SaveChangesAsync(cancellationToken);
-                    return new DeliveryClaim(DeliveryClaimResult.Claimed, token, ToOrder(record));
+                    return new DeliveryClaim(DeliveryClaimStatus.Acquired, ToOrder(record), token);
                 }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
             }
@@ -649,9 +634,13 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                 // accepts, so delivery is not repeated. Attempts are counted whether or not the
                 // send succeeded.
                 record.DeliverySent = sent;
-                record.DeliveryAttempts++;
-                record.LastDeliveryAt = attemptedAt;
                 record.DeliveryNextAttemptAt = nextAttemptAt;
+                var order = ToOrder(record);
+                order.DeliverySent = sent;
+                order.DeliveryNextAttemptAt = nextAttemptAt;
+                order.DeliveryAttempts++;
+                order.DeliveryLastAttemptedAt = attemptedAt;
+                record.Payload = Serialize(order);
                 record.Version++;
                 try { await db.SaveChangesAsync(cancellationToken); return true; }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
@@ -662,22 +651,21 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
         public async Task<IReadOnlyDictionary<string, Dictionary<string, int>>> GetReservedCounts(string storeId, IReadOnlyCollection<string> eventIds, DateTimeOffset now, CancellationToken cancellationToken = default)
         {
             await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
-            // Event ids are matched against EventName.
             var rows = await db.Orders.AsNoTracking()
-                .Where(value => value.StoreId == storeId && eventIds.Contains(value.EventName) &&
-                    (value.Status == "ManualReview" || value.Status == "Paid" || (value.Status == "Pending" && (value.ReservationExpiresAt == null || value.ReservationExpiresAt > now))))
+                .Where(value => value.StoreId == storeId && eventIds.Contains(value.EventId) &&
+                    (value.Status == "ManualReview" || value.Status == "Paid" || (value.Status == "Pending" && value.ReservationExpiresAt > now)))
                 .Select(value => new
                 {
-                    value.EventName,
-                    Lines = value.Lines.Select(line => new { line.PriceId, line.Quantity })
+                    value.EventId,
+                    Lines = value.Lines.Select(line => new { line.TicketTypeId, line.Quantity })
                 })
                 .ToListAsync(cancellationToken);
-            // The result maps event name to price id to total quantity. Several lines with the
-            // same price are summed, and events with no active orders are absent. Two orders with
-            // 2 and 3 seats at one price give 5.
-            return rows.GroupBy(row => row.EventName)
+            // The result maps event id to ticket type id to total quantity. Several lines with the
+            // same type are summed, and events with no active orders are absent. Two orders with
+            // 2 and 3 seats of one type give 5.
+            return rows.GroupBy(row => row.EventId)
                 .ToDictionary(group => group.Key,
-                    group => group.SelectMany(row => row.Lines).GroupBy(line => line.PriceId)
+                    group => group.SelectMany(row => row.Lines).GroupBy(line => line.TicketTypeId)
                         .ToDictionary(line => line.Key, line => line.Sum(value => value.Quantity)));
         }
 
@@ -685,8 +673,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
         {
             var cutoff = now.Subtract(AbandonedOrderRetention);
             await using var db = await _contexts.CreateDbContextAsync(cancellationToken);
-            // Only orders never linked to an invoice are purged. A null ReservationExpiresAt never
-            // compares below the cutoff, so those rows stay.
+            // Only orders never linked to an invoice are purged.
             var query = db.Orders.Where(value => value.StoreId == storeId && value.InvoiceId == null &&
                 value.ReservationExpiresAt < cutoff &&
                 (value.Status == nameof(TicketOrderStatus.Cancelled) || value.Status == nameof(TicketOrderStatus.Pending)));

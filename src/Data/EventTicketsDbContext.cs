@@ -1,4 +1,5 @@
 #nullable enable
+using BTCPayServer.Plugins.TalleTo.EventTickets.Attendance;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
@@ -16,6 +17,7 @@ public sealed class EventTicketsDbContext(DbContextOptions<EventTicketsDbContext
     public DbSet<EventTicketOrderData> Orders => Set<EventTicketOrderData>();
     public DbSet<EventTicketOrderLineData> OrderLines => Set<EventTicketOrderLineData>();
     public DbSet<IssuedEventTicketData> Tickets => Set<IssuedEventTicketData>();
+    public DbSet<EventTicketCheckInData> CheckIns => Set<EventTicketCheckInData>();
 
     protected override void OnModelCreating(ModelBuilder builder)
     {
@@ -87,5 +89,15 @@ public sealed class EventTicketsDbContext(DbContextOptions<EventTicketsDbContext
         // Unique per store. Saving a second ticket with the same code hash in one store fails,
         // though different stores may share a hash.
         ticket.HasIndex(value => new { value.StoreId, value.CodeHash }).IsUnique();
+
+        EntityTypeBuilder<EventTicketCheckInData> checkIn = builder.Entity<EventTicketCheckInData>();
+        checkIn.ToTable("CheckIns");
+        checkIn.HasKey(value => new { value.StoreId, value.Id });
+        checkIn.Property(value => value.StoreId).HasMaxLength(64);
+        checkIn.Property(value => value.Id).HasMaxLength(128);
+        checkIn.Property(value => value.OrderId).HasMaxLength(128);
+        checkIn.Property(value => value.TicketId).HasMaxLength(128);
+        // One check-in per ticket: a second insert for the same ticket fails.
+        checkIn.HasIndex(value => new { value.StoreId, value.OrderId, value.TicketId }).IsUnique();
     }
 }

@@ -6,4 +6,9 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data;
 /// </summary>
 public sealed record ProcessingReservationResult(
     ProcessingReservationStatus Status,
-    TicketOrder Order);
+    TicketOrder Order = null)
+{
+    public static readonly ProcessingReservationResult NotReserved = new(ProcessingReservationStatus.Unavailable);
+    public static readonly ProcessingReservationResult ReservedOriginalHold = new(ProcessingReservationStatus.Held);
+    public static readonly ProcessingReservationResult ReservedWaitlist = new(ProcessingReservationStatus.HeldAfterCapacityCheck);
+}

@@ -12,6 +12,18 @@ public static class TicketEventSalePolicy
         // Checkout closes at EndsAt itself, not after it.
         return item.Published && item.EndsAt > now;
     }
+
+    public static DateTimeOffset? GetEventSaleOpensAt(TicketEvent item) => item.SaleOpensAt;
+
+    public static DateTimeOffset? GetEventSaleEndsAt(TicketEvent item) => item.SaleEndsAt;
+
+    /// <summary>
+    /// Full once issued and reserved seats reach the event's capacity; no capacity is unlimited.
+    /// </summary>
+    public static TicketEventCapacityStatus CapacityStatus(int? capacity, int issued, int reserved) =>
+        capacity is not { } seats ? TicketEventCapacityStatus.Unlimited
+        : issued + reserved >= seats ? TicketEventCapacityStatus.Full
+        : TicketEventCapacityStatus.Available;
 }
 
 public static class TicketReservationPolicy
@@ -20,7 +32,7 @@ public static class TicketReservationPolicy
     {
         // An order with an invoice attached never expires here, even after ReservationExpiresAt.
         // At exactly ReservationExpiresAt it can expire and no longer holds seats.
-        return order.Status == TicketOrderStatus.PendingPayment
+        return order.Status == TicketOrderStatus.Pending
                && string.IsNullOrWhiteSpace(order.InvoiceId)
                && order.ReservationExpiresAt <= now;
     }
@@ -30,7 +42,7 @@ public static class TicketReservationPolicy
         // && binds tighter than ||, so a paid order always holds seats, while a pending one holds
         // them only until ReservationExpiresAt.
         return order.Status == TicketOrderStatus.Paid
-               || order.Status == TicketOrderStatus.PendingPayment
+               || order.Status == TicketOrderStatus.Pending
                && order.ReservationExpiresAt > now;
     }
 }
