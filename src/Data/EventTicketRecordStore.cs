@@ -538,10 +538,12 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
             record.FulfillmentExpiresAt = null;
             // Removing the lines drops this order's quantity from every capacity sum. ManualReview
             // orders still match the status filters but add 0. Callers must have loaded
-            // record.Lines, as the callers here do with Include.
-            db.OrderLines.RemoveRange(record.Lines);
-            record.Lines.Clear();
+            // record.Lines, as the callers here do with Include. The lines are removed after
+            // ApplyOrder, which rebuilds them from the payload.
+            var lines = record.Lines.ToList();
             ApplyOrder(record, order);
+            db.OrderLines.RemoveRange(lines);
+            record.Lines.Clear();
             record.Version++;
         }
 

@@ -97,3 +97,5 @@ public sealed class EventTicketSalesByTicketType
     public string TicketTypeId { get; set; }
     public int Sold { get; set; }
 }
+
+public sealed record EventTicketEventCounts(string EventId, int Sold, int Pending, int Cancelled, int ManualReview, int Entered);
