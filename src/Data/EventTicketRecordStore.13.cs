@@ -71,6 +71,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                         await tx.CommitAsync(cancellationToken);
                     return true;
                 }
+                catch (DbUpdateException ex) when (IsUniqueViolation(ex)) { return false; }
                 catch (DbUpdateConcurrencyException) when (attempt < 4) { continue; }
                 catch (DbUpdateException) when (attempt < 4) { continue; }
                 catch (PostgresException ex) when (attempt < 4 && ex.SqlState == "40001") { continue; }

@@ -431,8 +431,8 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                     (record.Status == "Pending" &&
                      (record.FulfillmentToken is not null ||
                       record.InvoiceCreationToken is not null ||
-                      record.InvoiceCreationExpiresAt is not { } invoiceClaim ||
-                      invoiceClaim <= now)))
+                      record.InvoiceCreationExpiresAt is { } invoiceClaim &&
+                      invoiceClaim > now)))
                     return FulfillmentClaim.NotClaimed;
                 if (record.FulfillmentToken is not null &&
                     record.FulfillmentExpiresAt is { } existing &&
