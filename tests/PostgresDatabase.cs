@@ -1,6 +1,8 @@
 using BTCPayServer.Host;
 using BTCPayServer.Plugins.TalleTo.EventTickets.Data;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 
@@ -30,6 +32,20 @@ public sealed class PostgresDatabase : IAsyncLifetime
         ConnectionString = new NpgsqlConnectionStringBuilder(server) { Database = name }.ConnectionString;
         App = await StartHostAsync();
     }
+
+    /// <summary>Starts the host on a loopback port (once) and returns a client for it.</summary>
+    public async Task<HttpClient> ClientAsync()
+    {
+        if (_client is null)
+        {
+            await App.StartAsync();
+            var address = App.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+            _client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(address) };
+        }
+        return _client;
+    }
+
+    private HttpClient _client;
 
     public Task<WebApplication> StartHostAsync() =>
         StubHost.BuildAsync(["--ConnectionStrings:Postgres=" + ConnectionString, "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);

@@ -15,7 +15,8 @@ public static class StubHost
 {
     public static async Task<WebApplication> BuildAsync(string[] args)
     {
-        var builder = WebApplication.CreateBuilder(args);
+        // Named after this assembly, so its layout and partials are found however it is started.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(StubHost).Assembly.GetName().Name });
         var connectionString = builder.Configuration.GetConnectionString("Postgres")
             ?? throw new InvalidOperationException("Set ConnectionStrings:Postgres (ConnectionStrings__Postgres).");
         builder.Services.Configure<DatabaseOptions>(options => options.ConnectionString = connectionString);
