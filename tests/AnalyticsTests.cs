@@ -62,7 +62,7 @@ public sealed class AnalyticsTests : IClassFixture<PostgresDatabase>
         Assert.Contains("script-src 'self' https://www.googletagmanager.com", policy);
         Assert.Contains("connect-src 'self' https://www.google-analytics.com", policy);
         Assert.Contains("href=\"https://example.com/privacy\"", html);
-        var nonce = Regex.Match(html, "<script nonce=\"([^\"]+)\"").Groups[1].Value;
+        var nonce = System.Net.WebUtility.HtmlDecode(Regex.Match(html, "<script nonce=\"([^\"]+)\"").Groups[1].Value);
         Assert.NotEmpty(nonce);
         Assert.Contains($"'nonce-{nonce}'", policy);
 
