@@ -29,10 +29,10 @@ public static class TestData
             .Select(line => new TicketOrderLine { TicketTypeId = line.Item1, Quantity = line.Item2, UnitPrice = line.Item3 }).ToList()
     };
 
-    public static IssuedTicket Ticket(TicketOrder order, string storeId, string type = "ga", string eventName = null) => new()
+    public static IssuedTicket Ticket(TicketOrder order, string storeId, string type = "ga") => new()
     {
         Id = Guid.NewGuid().ToString("N")[..20], StoreId = storeId, OrderId = order.Id, EventId = order.EventId,
-        EventName = eventName ?? "Event " + order.EventId, TicketTypeId = type, CodeHash = Guid.NewGuid().ToString("N"),
+        EventName = "Event " + order.EventId, TicketTypeId = type, CodeHash = Guid.NewGuid().ToString("N"),
         FulfillmentSignature = Convert.ToBase64String(new byte[32]), AttendeeName = order.BuyerName, IssuedAt = Now
     };
 }
