@@ -15,8 +15,8 @@ public static class TestData
         EventStartsAt = Now.AddHours(-1), EndsAt = Now.AddDays(1), ScannerToken = "token-" + id,
         TicketTypes =
         [
-            new TicketType { Id = "ga", Name = "General", Price = 10m, Capacity = gaSeats, MaxPerOrder = 10 },
-            new TicketType { Id = "vip", Name = "VIP", Price = 50m, Capacity = 2, MaxPerOrder = 2 }
+            new TicketType { Id = "ga", Price = 10m, Capacity = gaSeats, MaxPerOrder = 10 },
+            new TicketType { Id = "vip", Price = 50m, Capacity = 2, MaxPerOrder = 2 }
         ]
     };
 

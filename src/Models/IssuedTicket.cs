@@ -10,7 +10,6 @@ public sealed class IssuedTicket
     public string EventId { get; set; }
     public string EventName { get; set; }
     public string TicketTypeId { get; set; }
-    public int TicketNumber { get; set; }
     public string CodeHash { get; set; }
     public string FulfillmentSignature { get; set; }
     public string AttendeeName { get; set; }

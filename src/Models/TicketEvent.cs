@@ -29,7 +29,6 @@ public sealed class TicketEvent
 public sealed class TicketType
 {
     public string Id { get; set; }
-    public string Name { get; set; }
     public decimal Price { get; set; }
     /// <summary>
     /// Seats of this type; zero or below means unlimited.
