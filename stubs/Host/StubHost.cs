@@ -64,9 +64,7 @@ public static class StubHost
     // Front-end packages come from npm (stubs/Host/package.json) and are served where the views ask.
     private static void ServePackage(WebApplication app, string folder, string requestPath)
     {
-        var path = Path.Combine(AppContext.BaseDirectory, "node_modules", folder);
-        if (!Directory.Exists(path))
-            path = Path.Combine(app.Environment.ContentRootPath, "node_modules", folder);
+        var path = Path.Combine(app.Environment.ContentRootPath, "node_modules", folder);
         if (Directory.Exists(path))
             app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(path), RequestPath = requestPath });
     }
