@@ -186,6 +186,11 @@ public sealed class RecordStoreFulfilmentTests : IClassFixture<PostgresDatabase>
         Assert.Empty(await _records.GetActiveTicketCountsByEventIdsAsync(store, [], Now, None));
         var twin = await _records.GetReservedCounts(store, ["e1", "e2"], Now);
         Assert.Equal((3, 1, 3, false), (twin["e1"]["ga"], twin["e1"]["vip"], twin["e2"]["ga"], twin["e2"].ContainsKey("vip")));
+
+        var upper = Order("E1", ga: 2);
+        upper.Lines[0].TicketTypeId = "GA";
+        Assert.True(await _records.TrySaveOrderAsync(store, Event("E1"), upper, None));
+        Assert.Equal(5, (await _records.GetActiveTicketCountsByEventIdsAsync(store, ["e1", "E1"], Now, None))["e1"]["ga"]);
     }
 
     [Fact]
@@ -236,5 +241,8 @@ public sealed class RecordStoreFulfilmentTests : IClassFixture<PostgresDatabase>
         Assert.Equal(2, stats.TicketTypeSales.Single().Sold);
         var counts = await _records.GetDashboardStatsAsync(store);
         Assert.Equal((2, 0, 0L, 1), (counts.TotalTickets, counts.InsideTickets, counts.TotalEntrances, counts.SoldByEvent["E2"]));
+
+        Assert.Equal(1, await _records.InsertTicketsIfMissing(store, [Ticket(Order("E2"), store)]));
+        Assert.Equal(2, (await _records.GetDashboardStatsAsync(store)).SoldByEvent["e2"]);
     }
 }

@@ -34,16 +34,16 @@ public sealed partial class EventTicketRecordStore
             })
             .ToListAsync(cancellationToken);
 
-        // Event ids compare case-insensitively here, so two ids that differ only in case would be
-        // a duplicate key and ToDictionary throws.
+        // Event ids compare case-insensitively here, so the counts of ids that differ only in case
+        // are added together.
         return new EventTicketDashboardStats
         {
             TotalTickets = totalTickets,
             InsideTickets = insideTickets,
             TotalEntrances = totalEntrances,
-            SoldByEvent = groupedCounts.ToDictionary(
-                value => value.EventId,
-                value => value.Count,
+            SoldByEvent = groupedCounts.GroupBy(value => value.EventId, StringComparer.OrdinalIgnoreCase).ToDictionary(
+                value => value.Key,
+                value => value.Sum(count => count.Count),
                 StringComparer.OrdinalIgnoreCase)
         };
     }

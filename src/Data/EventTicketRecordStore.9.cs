@@ -51,12 +51,13 @@ public sealed partial class EventTicketRecordStore
             })
             .ToListAsync(cancellationToken);
 
-        // Regrouped in memory so event ids differing only in letter case share one entry.
+        // Regrouped in memory so event ids, and ticket type ids, differing only in letter case
+        // share one entry and their quantities are summed.
         return activeLines
             .GroupBy(value => value.EventId, StringComparer.OrdinalIgnoreCase)
             .ToDictionary(
                 group => group.Key,
-                group => group.ToDictionary(value => value.TicketTypeId, value => value.Quantity, StringComparer.OrdinalIgnoreCase),
+                group => group.GroupBy(value => value.TicketTypeId, StringComparer.OrdinalIgnoreCase).ToDictionary(value => value.Key, value => value.Sum(line => line.Quantity), StringComparer.OrdinalIgnoreCase),
                 StringComparer.OrdinalIgnoreCase);
     }
 }

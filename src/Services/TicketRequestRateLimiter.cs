@@ -17,6 +17,8 @@ public sealed class TicketRequestRateLimiter
         var limit = scope == TicketRateLimitScope.Reservation ? ReservationLimit : InvoiceLimit;
         lock (counter)
         {
+            // A counter purged before this lock is put back, or the one that replaced it counts.
+            if (!ReferenceEquals(_counters.GetOrAdd(key, counter), counter)) return TryAcquire(scope, clientId, now, out retryAfter);
             // A clock that moves backwards also starts a fresh window, so elapsed time is never
             // negative here.
             if (now < counter.WindowStart || now - counter.WindowStart >= Window)
