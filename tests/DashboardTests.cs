@@ -107,6 +107,13 @@ public sealed class DashboardTests : IClassFixture<PostgresDatabase>
         Assert.Contains("btn btn-sm btn-warning", e1);
         Assert.DoesNotContain("btn btn-sm btn-warning", e2);
         Assert.Contains("<td class=\"text-end\">1</td>", e2[e2.IndexOf("No cutoff", StringComparison.Ordinal)..]);
+
+        // A checked-in ticket under "E1" counts for e1.
+        var upper = Ticket(Order("E1"), store);
+        Assert.Equal(1, await _records.InsertTicketsIfMissing(store, [upper]));
+        Assert.True(await _records.RecordCheckInAsync(store, upper, None));
+        var merged = (await Page($"/plugins/{store}/eventtickets")).Split("<tr data-event-row")[1..].Single(row => row.Contains(">Event e1</a>"));
+        Assert.Equal(2, Count(merged, "<span>2/5</span>"));
     }
 
     [Fact]

@@ -7,7 +7,8 @@ public sealed partial class EventTicketRecordStore
 {
     /// <summary>
     /// Per event: seats of paid orders and of pending orders whose reservation is still live,
-    /// the number of cancelled and manual-review orders, and the tickets that have entered.
+    /// the number of cancelled and manual-review orders, and the tickets that have entered. Event
+    /// ids that differ only in case count as one event.
     /// </summary>
     public async Task<IReadOnlyList<EventTicketEventCounts>> GetEventCountsAsync(string storeId, DateTimeOffset now, CancellationToken cancellationToken = default)
     {
@@ -21,16 +22,16 @@ public sealed partial class EventTicketRecordStore
             .GroupBy(value => value.EventId)
             .Select(group => new { EventId = group.Key, Count = group.Count() })
             .ToDictionaryAsync(value => value.EventId, value => value.Count, cancellationToken);
-        return orders.Select(value => value.EventId).Concat(entered.Keys).Distinct()
+        return orders.Select(value => value.EventId).Concat(entered.Keys).Distinct(StringComparer.OrdinalIgnoreCase)
             .Select(eventId =>
             {
-                var own = orders.Where(value => value.EventId == eventId).ToList();
+                var own = orders.Where(value => string.Equals(value.EventId, eventId, StringComparison.OrdinalIgnoreCase)).ToList();
                 return new EventTicketEventCounts(eventId,
                     own.Where(value => value.Status == nameof(TicketOrderStatus.Paid)).Sum(value => value.Quantity),
                     own.Where(value => value.Status == nameof(TicketOrderStatus.Pending) && value.Live).Sum(value => value.Quantity),
                     own.Count(value => value.Status == nameof(TicketOrderStatus.Cancelled)),
                     own.Count(value => value.Status == nameof(TicketOrderStatus.ManualReview)),
-                    entered.GetValueOrDefault(eventId));
+                    entered.Where(value => string.Equals(value.Key, eventId, StringComparison.OrdinalIgnoreCase)).Sum(value => value.Value));
             })
             .ToList();
     }
