@@ -114,18 +114,18 @@ public sealed class RecordStoreFulfilmentTests : IClassFixture<PostgresDatabase>
     {
         var store = NewStore();
         var order = await Paid(store, Event("e1"), "inv1");
-        var claim = await _records.TryClaimDelivery2(store, order.Id, Now, Lease);
+        var claim = await _records.TryClaimDelivery(store, order.Id, Now, Lease);
         Assert.Equal(DeliveryClaimStatus.Acquired, claim.Status);
-        Assert.Equal(DeliveryClaimStatus.InProgress, (await _records.TryClaimDelivery2(store, order.Id, Now, Lease)).Status);
+        Assert.Equal(DeliveryClaimStatus.InProgress, (await _records.TryClaimDelivery(store, order.Id, Now, Lease)).Status);
         Assert.True(await _records.FinishDeliveryAttempt(store, order.Id, claim.Token, false, Now.AddMinutes(10), None, Now));
         Assert.False(await _records.FinishDeliveryAttempt(store, order.Id, claim.Token, true, null, None, Now));
-        Assert.Equal(DeliveryClaimStatus.Unavailable, (await _records.TryClaimDelivery2(store, order.Id, Now.AddMinutes(5), Lease)).Status);
-        var retry = await _records.TryClaimDelivery2(store, order.Id, Now.AddMinutes(10), Lease);
+        Assert.Equal(DeliveryClaimStatus.Unavailable, (await _records.TryClaimDelivery(store, order.Id, Now.AddMinutes(5), Lease)).Status);
+        var retry = await _records.TryClaimDelivery(store, order.Id, Now.AddMinutes(10), Lease);
         Assert.Equal(DeliveryClaimStatus.Acquired, retry.Status);
         Assert.True(await _records.FinishDeliveryAttempt(store, order.Id, retry.Token, true, Now.AddHours(1), None, Now.AddMinutes(10)));
         var sent = await _records.GetOrderAsync(store, order.Id);
         Assert.Equal((2, true, null), (sent.DeliveryAttempts, sent.DeliverySent, sent.DeliveryNextAttemptAt));
-        Assert.Equal(DeliveryClaimStatus.AlreadyDelivered, (await _records.TryClaimDelivery2(store, order.Id, Now.AddHours(2), Lease)).Status);
+        Assert.Equal(DeliveryClaimStatus.AlreadyDelivered, (await _records.TryClaimDelivery(store, order.Id, Now.AddHours(2), Lease)).Status);
     }
 
     [Fact]
@@ -134,7 +134,7 @@ public sealed class RecordStoreFulfilmentTests : IClassFixture<PostgresDatabase>
         var store = NewStore();
         var order = await Paid(store, Event("e1"), "inv1");
         Assert.Same(DeliveryClaim.NotClaimed, await _records.ClaimDelivery(store, order.Id, Now, Lease));
-        var first = await _records.TryClaimDelivery2(store, order.Id, Now, Lease);
+        var first = await _records.TryClaimDelivery(store, order.Id, Now, Lease);
         Assert.True(await _records.FailDelivery(store, order.Id, first.Token, Now, Now.AddMinutes(1)));
         var claim = await _records.ClaimDelivery(store, order.Id, Now.AddMinutes(1), Lease);
         Assert.Equal(DeliveryClaimStatus.Acquired, claim.Status);

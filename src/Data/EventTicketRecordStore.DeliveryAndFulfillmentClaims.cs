@@ -5,7 +5,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data;
 
 public sealed partial class EventTicketRecordStore
 {
-    public async Task<DeliveryClaim> TryClaimDelivery2(string storeId, string orderId, DateTimeOffset now, TimeSpan lease, CancellationToken cancellationToken = default)
+    public async Task<DeliveryClaim> TryClaimDelivery(string storeId, string orderId, DateTimeOffset now, TimeSpan lease, CancellationToken cancellationToken = default)
     {
         for (var attempt = 0; attempt < 10; attempt++)
         {
