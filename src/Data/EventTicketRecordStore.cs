@@ -226,7 +226,7 @@ namespace BTCPayServer.Plugins.TalleTo.EventTickets.Data
                     // capacity check was passed.
                     return withinGraceWindow
                         ? ProcessingReservationResult.ReservedOriginalHold
-                        : ProcessingReservationResult.ReservedWaitlist;
+                        : ProcessingReservationResult.ReservedAfterCapacityCheck;
                 }
                 catch (DbUpdateConcurrencyException) when (attempt < 9) { }
             }

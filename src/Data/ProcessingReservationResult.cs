@@ -10,5 +10,5 @@ public sealed record ProcessingReservationResult(
 {
     public static readonly ProcessingReservationResult NotReserved = new(ProcessingReservationStatus.Unavailable);
     public static readonly ProcessingReservationResult ReservedOriginalHold = new(ProcessingReservationStatus.Held);
-    public static readonly ProcessingReservationResult ReservedWaitlist = new(ProcessingReservationStatus.HeldAfterCapacityCheck);
+    public static readonly ProcessingReservationResult ReservedAfterCapacityCheck = new(ProcessingReservationStatus.HeldAfterCapacityCheck);
 }
