@@ -19,7 +19,7 @@ public sealed partial class EventTicketRecordStore
     /// invoice-creation claim. An order that already has this invoice is returned as stored.
     /// </summary>
     public async Task<TicketOrder?> CompleteInvoice(
-        string storeId, string orderId, string invoiceId, System.Threading.CancellationToken cancellationToken,
+        string storeId, string orderId, string invoiceId, CancellationToken cancellationToken,
         string? claimToken = null, DateTimeOffset now = default, DateTimeOffset? reservationExpiresAt = null)
     {
         // Each attempt opens a fresh context and transaction, so a retry rereads the row instead
@@ -86,7 +86,7 @@ public sealed partial class EventTicketRecordStore
     /// </summary>
     public async Task<bool> FinishDeliveryAttempt(
         string storeId, string orderId, string claimToken, bool sent, DateTimeOffset? nextAttemptAt,
-        System.Threading.CancellationToken cancellationToken, DateTimeOffset attemptedAt)
+        CancellationToken cancellationToken, DateTimeOffset attemptedAt)
     {
         // Unlike invoice completion, this runs without a serializable transaction and retries only
         // on concurrency exceptions.

@@ -17,8 +17,7 @@ public sealed partial class EventTicketRecordStore
         string eventName, CancellationToken cancellationToken = default)
     {
         await using var context = await _contexts.CreateDbContextAsync(cancellationToken);
-        IQueryable<EventTicketOrderData> issuanceOrders = context.Orders.AsNoTracking();
-        if (await issuanceOrders.AnyAsync(value => value.StoreId == storeId && value.Id == order.Id, cancellationToken))
+        if (await context.Orders.AsNoTracking().AnyAsync(value => value.StoreId == storeId && value.Id == order.Id, cancellationToken))
             return false;
 
         var record = new EventTicketOrderData { StoreId = storeId, Id = order.Id };

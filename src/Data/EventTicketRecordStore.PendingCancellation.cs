@@ -67,7 +67,7 @@ public sealed partial class EventTicketRecordStore
             }
         }
 
-        throw new DbUpdateConcurrencyException($"The claimed invoice creation could not be cancelled.");
+        throw new DbUpdateConcurrencyException("The claimed invoice creation could not be cancelled.");
     }
 
     public async Task<bool> TryExpirePendingOrder(
